@@ -198,7 +198,7 @@ namespace com.cydalix.pinsafe
 		/// <param name="username">Username of the user connecting.</param>
 		/// <param name="password">Password or PIN of the user.</param>
 		/// <param name="OTC">One Time code to use to authenticate.</param>
-		private bool ChangePin(string username, string password, string newPassword, string OTC, string newOTC)
+		public bool ChangePin(string username, string password, string newPassword, string OTC, string newOTC)
 		{
 			bool result;
 			try
@@ -265,6 +265,7 @@ namespace com.cydalix.pinsafe
 		private bool doRequest()
 		{
 			// call AgentXML authenication API
+			error = "";
 			sendRequest();
 
 			// decode the response into an XML document
@@ -291,8 +292,6 @@ namespace com.cydalix.pinsafe
 				XmlNodeList nlist = responseDoc.GetElementsByTagName("Error");
 				if(nlist.Count > 0)
 				{
-					// Error is only overwritten when the server sends an Error element, so on a
-					// FAIL without one the text from an earlier request remains.
 					error = nlist[0].InnerText;
 				}
 			}
