@@ -84,6 +84,7 @@ public static class AgentXmlServer
 		}
 		Func<string, string> field = name => request.SelectSingleNode("/SASRequest/" + name)?.InnerText;
 		string username = field("username") ?? "";
+		string action = field("action");
 		string error = null;
 		string sessionId = null;
 		if(request.DocumentElement?.Name != "SASRequest")
@@ -98,11 +99,11 @@ public static class AgentXmlServer
 		{
 			error = "Unknown user";
 		}
-		else if(field("action") == "sessionstart")
+		else if(action == "sessionstart")
 		{
 			sessionId = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 		}
-		else if(field("action") != "login" && field("action") != "changepin")
+		else if(action != "login" && action != "changepin")
 		{
 			error = "Unknown action";
 		}
@@ -110,7 +111,7 @@ public static class AgentXmlServer
 		{
 			error = "Wrong password or code";
 		}
-		else if(field("action") == "changepin")
+		else if(action == "changepin")
 		{
 			users[username] = new string[] { field("newpassword"), field("newotc") };
 		}

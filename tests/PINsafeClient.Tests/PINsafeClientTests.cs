@@ -8,7 +8,9 @@ using Xunit;
 /// </summary>
 public class PINsafeClientTests
 {
-	private static WebApplication start(PINsafeClient client, params string[] options)
+	private readonly PINsafeClient client = new PINsafeClient();
+
+	private WebApplication start(params string[] options)
 	{
 		WebApplication server = AgentXmlServer.Start(options.Concat(new string[] { "--port", "0", "alice:pw:1234" }).ToArray());
 		client.Port = new Uri(server.Urls.First()).Port;
@@ -18,8 +20,7 @@ public class PINsafeClientTests
 	[Fact]
 	public void StartSession_GivesKnownUserAnIdAndUnknownUserTheServersError()
 	{
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client);
+		using WebApplication server = start();
 		Assert.NotEqual("", client.StartSession("alice"));
 		Assert.Equal("", client.StartSession("bob"));
 		Assert.Equal("Unknown user", client.Error);
@@ -28,8 +29,7 @@ public class PINsafeClientTests
 	[Fact]
 	public void Login_PassesOnlyWithTheRightCode()
 	{
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client);
+		using WebApplication server = start();
 		Assert.True(client.Login("alice", "pw", "1234"));
 		Assert.False(client.Login("alice", "pw", "9999"));
 		Assert.Equal("Wrong password or code", client.Error);
@@ -38,8 +38,7 @@ public class PINsafeClientTests
 	[Fact]
 	public void ChangePin_ReplacesPasswordAndCode()
 	{
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client);
+		using WebApplication server = start();
 		Assert.True(client.ChangePin("alice", "pw", "pw2", "1234", "5678"));
 		Assert.True(client.Login("alice", "pw2", "5678"));
 		Assert.False(client.Login("alice", "pw", "1234"));
@@ -48,9 +47,8 @@ public class PINsafeClientTests
 	[Fact]
 	public void SendRequestXml_ReturnsTheRawReplyAndThrowsWhereNothingListens()
 	{
-		PINsafeClient client = new PINsafeClient();
 		string xml = "<SASRequest><action>sessionstart</action><username>alice</username><secret>secret</secret></SASRequest>";
-		using(WebApplication server = start(client))
+		using(WebApplication server = start())
 		{
 			string reply = client.sendRequestXml(xml);
 			Assert.StartsWith("<SASResponse>", reply);
@@ -65,8 +63,7 @@ public class PINsafeClientTests
 	{
 		ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
 			certificate.GetCertHashString() == AgentXmlServer.Certificate.GetCertHashString();
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client, "--ssl");
+		using WebApplication server = start("--ssl");
 		client.SSL = true;
 		Assert.NotEqual("", client.StartSession("alice"));
 	}
@@ -74,8 +71,7 @@ public class PINsafeClientTests
 	[Fact]
 	public void WrongContextOrSecret_FailsWithError()
 	{
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client);
+		using WebApplication server = start();
 		client.Context = "other";
 		Assert.Equal("", client.StartSession("alice"));
 		Assert.NotEmpty(client.Error);
@@ -88,8 +84,7 @@ public class PINsafeClientTests
 	[Fact]
 	public void Error_BelongsToTheLastRequest()
 	{
-		PINsafeClient client = new PINsafeClient();
-		using WebApplication server = start(client);
+		using WebApplication server = start();
 		Assert.False(client.Login("alice", "pw", "9999"));
 		Assert.True(client.Login("alice", "pw", "1234"));
 		Assert.Equal("", client.Error);
