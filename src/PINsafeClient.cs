@@ -235,7 +235,9 @@ namespace com.cydalix.pinsafe
 		/// </summary>
 		public string sendRequestXml(string xml)
 		{
-			// The XML is sent as given: the shared secret is not added and Error is not updated.
+			// The XML is sent as given: the shared secret is not added. Error is cleared, as the raw
+			// reply is not read for one.
+			error = "";
 			request = xml;
 			sendRequest();
 			// The raw reply is returned unparsed; a failure throws here rather than returning an

@@ -50,10 +50,12 @@ public class PINsafeClientTests
 		string xml = "<SASRequest><action>sessionstart</action><username>alice</username><secret>secret</secret></SASRequest>";
 		using(WebApplication server = start())
 		{
+			Assert.False(client.Login("alice", "pw", "9999"));
 			string reply = client.sendRequestXml(xml);
 			Assert.StartsWith("<SASResponse>", reply);
 			Assert.Contains("<Result>PASS</Result>", reply);
 			Assert.Contains("<SessionID>", reply);
+			Assert.Equal("", client.Error);
 		}
 		Assert.ThrowsAny<WebException>(() => client.sendRequestXml(xml));
 	}
