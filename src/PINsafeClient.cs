@@ -235,9 +235,7 @@ namespace com.cydalix.pinsafe
 		/// </summary>
 		public string sendRequestXml(string xml)
 		{
-			// The XML is sent as given: the shared secret is not added. Error is cleared, as the raw
-			// reply is not read for one.
-			error = "";
+			// The XML is sent as given: the shared secret is not added.
 			request = xml;
 			sendRequest();
 			// The raw reply is returned unparsed; a failure throws here rather than returning an
@@ -267,7 +265,6 @@ namespace com.cydalix.pinsafe
 		private bool doRequest()
 		{
 			// call AgentXML authenication API
-			error = "";
 			sendRequest();
 
 			// decode the response into an XML document
@@ -302,9 +299,10 @@ namespace com.cydalix.pinsafe
 		
 		private void sendRequest()
 		{
-			// Cleared first so that, if the upload throws, Response never shows the previous
-			// request's reply.
+			// Cleared first so that Response and Error never show the previous request's, even if
+			// the upload throws.
 			response = "";
+			error = "";
 			
 			// URL escape the request data
 			byte[] requestData = Encoding.UTF8.GetBytes(HttpUtility.UrlEncode(request));
