@@ -312,10 +312,10 @@ namespace com.cydalix.pinsafe
 			// The body is the URL-encoded XML sent as raw bytes with no Content-Type set; the
 			// server must decode it itself. Network or HTTP errors throw out of here, and the
 			// public callers turn them into Error text.
-			byte[] authrequest = client.UploadData(address, requestData);
+			byte[] responseData = client.UploadData(address, requestData);
 			
 			// read the response back from the server
-			response = Encoding.UTF8.GetString(authrequest);
+			response = Encoding.UTF8.GetString(responseData);
 
 		}
 	}
